@@ -6,9 +6,8 @@ using System.Net.Http.Json;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using CommandLine;
-using MeaMod.DNS.Model;
-using MeaMod.DNS.Multicast;
-using PhotinoNET;
+using Makaretu.Dns;
+using Photino.NET;
 using SemanticVersioning;
 
 using VCCApp.Analytics;
