@@ -4,7 +4,9 @@ using System.Net.WebSockets;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using VCCApp.Models;
 using VRC.CreatorCompanion.Core;
@@ -64,9 +66,17 @@ namespace VCCApp.Services
         {
             var builder = WebApplication.CreateSlimBuilder();
             builder.Logging.ClearProviders();
+            builder.Services.AddSingleton<IHostLifetime, WindowLifetime>();
             var app = builder.Build();
             app.Urls.Add(url);
             return app;
+        }
+
+        // The servers live as long as the window: a stop signal ends the process as it would without them.
+        private class WindowLifetime : IHostLifetime
+        {
+            public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+            public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
         }
 
         private async Task AcceptWebSocket(HttpContext context)
