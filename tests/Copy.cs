@@ -103,7 +103,9 @@ public sealed class Copy : IDisposable
 
     public string StaticUrl => WaitFor(@"^load (http://localhost:\d+/)project$").Groups[1].Value;
 
-    public string ApiUrl => Regex.Match(Get("project"), "let api = \"(http://localhost:\\d+/)\"").Groups[1].Value;
+    // Read once from the page that the static server fills in.
+    private string _apiUrl;
+    public string ApiUrl => _apiUrl ??= Regex.Match(Get("project"), "let api = \"(http://localhost:\\d+/)\"").Groups[1].Value;
 
     public string Get(string path) => new HttpClient().GetStringAsync(StaticUrl + path).Result;
 
