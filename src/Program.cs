@@ -578,7 +578,7 @@ namespace VCCApp
 
         /// <summary>
         /// Bundled templates absent from the user's folder are copied; present ones are replaced
-        /// when the manifest lookup fails or versions differ as compared below.
+        /// when the installed manifest can't be read or the bundled version is newer.
         /// </summary>
         private static void Setup()
         {
@@ -588,15 +588,15 @@ namespace VCCApp
             // bundledNames lines up index for index with bundledTemplateDirs.
             var bundledTemplateDirs = Directory.GetDirectories(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Templates"));
             var bundledNames = bundledTemplateDirs.Select(t => Path.GetFileName(t)).ToArray();
-            var existingPath = Directory.Exists(Templates.OfficialTemplatePath) ? Directory.GetDirectories(Templates.OfficialTemplatePath) : Array.Empty<string>();
-            var existingTemplateDirs = existingPath.Select(t => Path.GetFileName(t)).ToArray();
+            var existingTemplateDirs = Directory.Exists(Templates.OfficialTemplatePath) ? Directory.GetDirectories(Templates.OfficialTemplatePath) : Array.Empty<string>();
+            var existingNames = existingTemplateDirs.Select(t => Path.GetFileName(t)).ToArray();
 
             for (int i = 0; i < bundledTemplateDirs.Length; i++)
             {
                 var templateDir = bundledTemplateDirs[i];
                 
                 // Install the new template into the users templates folder
-                if (Array.IndexOf(existingTemplateDirs, bundledNames[i]) == -1)
+                if (Array.IndexOf(existingNames, bundledNames[i]) == -1)
                 {
                     VRCLibLogger.LogInfo("Copying new bundled template " + bundledNames[i]);
                     DirectoryCopy(templateDir, bundledNames[i]);
@@ -604,10 +604,10 @@ namespace VCCApp
                 }
                 
                 // Check if the template manifest needs updating
-                var existingTemplate = Templates.GetManifestInDir(templateDir);
-                var bundledTemplate = Templates.GetManifestByName(bundledNames[i]);
+                var bundledTemplate = Templates.GetManifestInDir(templateDir);
+                var existingTemplate = Templates.GetManifestByName(bundledNames[i]);
 
-                if (bundledTemplate == null)
+                if (existingTemplate == null)
                 {
                     VRCLibLogger.LogInfo("Copying new bundled template " + bundledNames[i]);
                     DirectoryCopy(templateDir, bundledNames[i], true);
@@ -616,10 +616,10 @@ namespace VCCApp
                 
                 // Version.Parse throws on a version that is not valid semantic versioning, which
                 // ends Setup and reaches the crash page.
-                if (Version.Parse(existingTemplate.version) > Version.Parse(bundledTemplate.version))
+                if (Version.Parse(bundledTemplate.version) > Version.Parse(existingTemplate.version))
                 {
                     VRCLibLogger.LogInfo("Updating bundled template " + bundledNames[i] + " to " +
-                                         existingTemplate.version);
+                                         bundledTemplate.version);
                     DirectoryCopy(templateDir, bundledNames[i], true);
                 }
             }
