@@ -32,7 +32,7 @@ namespace VCCApp
     {
         internal static string WindowTitle = "Creator Companion";
         internal static int WebApiPort = 5476;
-        internal static int ApiServerPort = 5477;
+        internal static int ApiServerPort = InitialApiServerPort;
         internal const int InitialApiServerPort = 5477;
         internal static string WebAppStaticURL = string.Empty;
         internal static string ApiServerURL = string.Empty;
@@ -209,7 +209,7 @@ namespace VCCApp
                     "--enable-features=msEdgeDevToolsWdpRemoteDebugging");
             }
 
-            WindowTitle = $"WeldaRia Creator Companion";
+            WindowTitle = "WeldaRia Creator Companion";
 
             VRCLibLogger.LogVerbose($"Starting VCC API Server at {ApiServerURL} at {loadTimer.Elapsed:g}");
             Server = new ApiServer(ApiServerURL);
@@ -383,8 +383,7 @@ namespace VCCApp
                     {
                         // Ports come from the SRV records in the additional section, so every
                         // record in one response yields the same set of ports.
-                        var srv = response.AdditionalRecords.OfType<SRVRecord>();
-                        foreach (var s in srv)
+                        foreach (var s in response.AdditionalRecords.OfType<SRVRecord>())
                         {
                             ushort port = s.Port;
 
@@ -393,13 +392,13 @@ namespace VCCApp
                             // once.
                             if (!VCCInstances.Contains(port) && ApiServerPort != port)
                             {
-                                VRCLibLogger.LogVerbose($"Discovered VCC API instance on port {port.ToString()}");
+                                VRCLibLogger.LogVerbose($"Discovered VCC API instance on port {port}");
                                 VCCInstances.Add(port);
 
                                 // A second instance quits here when it sees another API instance
                                 // within a second of launch or on the initial port; a deep link is
                                 // forwarded first.
-                                if ((DateTime.Now - _launchTime).TotalSeconds < 1 || port == Program.InitialApiServerPort)
+                                if ((DateTime.Now - _launchTime).TotalSeconds < 1 || port == InitialApiServerPort)
                                 {
                                     CheckIfDeepLinking(port);
                                     VRCLibLogger.LogVerbose("VCC is already open, closing this instance");
